@@ -204,12 +204,12 @@ namespace VistaShot {
 						// back out gives the true colour: 64 * 255 / 127 = 128. When a is 0 the
 						// pixel is fully transparent, so the colour stays 0 and no division by
 						// zero happens.
-						r = (byte)((c0 & 0xFF) * 255 / a);
+						b = (byte)((c0 & 0xFF) * 255 / a);
 						g = (byte)(((c0 >> 8) & 0xFF) * 255 / a);
-						b = (byte)(((c0 >> 16) & 0xFF) * 255 / a);
+						r = (byte)(((c0 >> 16) & 0xFF) * 255 / a);
 					}
 
-					resultPixels[dstidx++] = (int)(r + (g << 8) + (b << 16) + (a << 24));
+					resultPixels[dstidx++] = (int)(b + (g << 8) + (r << 16) + (a << 24));
 				}
 
 				dstidx += data.Stride / 4 - width;
