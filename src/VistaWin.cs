@@ -108,7 +108,7 @@ namespace VistaShot {
 
 					using (Bitmap dest = AlphaBitmapCalculator.Calculate(onBlack, onWhite))
 					using (SaveFileDialog save = new SaveFileDialog { Filter = "PNG (*.png)|*.png" }) {
-						if (save.ShowDialog() != System.Windows.Forms.DialogResult.OK)
+						if (save.ShowDialog() != DialogResult.OK)
 							return;
 
 						try {
